@@ -21,14 +21,10 @@ namespace Resto.Front.Api.SellaRel
 		/// 50, 8 and 12 characters, or the padding counts go negative and throw.
 		/// </summary>
 		public static byte[] Payment(decimal sum, string barCode, string cashNumber, int RecieptNumber, string operatorCode, EnumPagamentoTypology enumPagamentoTypology, string rfu = "00000000", bool isStorno = false) {
-			EnumPrintDataToPos enumPrintDataToPos = PluginHelpers.Config.PrintToPos ? EnumPrintDataToPos.Print : EnumPrintDataToPos.NoPrint;
+			EnumPrintDataToPos enumPrintDataToPos = PluginHelpers.Config.PrintToPos ? EnumPrintDataToPos.Enabled : EnumPrintDataToPos.Disabled;
 
 			if (barCode.Length > 50)
 				throw new Exception("Incorrect Barcode length");
-
-			// A Card typology throws here, so the zero-padding branch below is never reached.
-			if (enumPagamentoTypology.Equals(EnumPagamentoTypology.Card))
-				throw new Exception("Type of payment technology is incorrect to voucher");
 
 			if (rfu.Length < 1 && rfu.Length > 8)
 				throw new Exception("Incorrect RFU length");
@@ -76,7 +72,7 @@ namespace Resto.Front.Api.SellaRel
 		/// Balance body: command byte 9, 8-char RFU, print flag, then card-mode byte.
 		/// </summary>
 		public static byte[] Balance(string rfu = "00000000", EnumSaldoCard enumSaldoCard = EnumSaldoCard.RechargeEnabled) {
-			EnumPrintDataToPos enumPrintDataToPos = PluginHelpers.Config.PrintToPos ? EnumPrintDataToPos.Print : EnumPrintDataToPos.NoPrint;
+			EnumPrintDataToPos enumPrintDataToPos = PluginHelpers.Config.PrintToPos ? EnumPrintDataToPos.Enabled : EnumPrintDataToPos.Disabled;
 
 			if (rfu.Length < 1 && rfu.Length > 8)
 				throw new Exception("Incorrect RFU length");
@@ -96,7 +92,7 @@ namespace Resto.Front.Api.SellaRel
 		/// Day-total body: command byte 11, date as yyMMdd, 8-char RFU, print flag.
 		/// </summary>
 		public static byte[] DayTotal(DateTime dateTime, string rfu = "00000000") {
-			EnumPrintDataToPos enumPrintDataToPos = PluginHelpers.Config.PrintToPos ? EnumPrintDataToPos.Print : EnumPrintDataToPos.NoPrint;
+			EnumPrintDataToPos enumPrintDataToPos = PluginHelpers.Config.PrintToPos ? EnumPrintDataToPos.Enabled : EnumPrintDataToPos.Disabled;
 
 			if (rfu.Length < 1 && rfu.Length > 8)
 				throw new Exception("Incorrect RFU length");

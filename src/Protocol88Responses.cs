@@ -46,7 +46,7 @@ namespace Resto.Front.Api.SellaRel
 			EmitentId = message.Substring(108, 8);
 			EmitentDescription = message.Substring(116, 24).Trim();
 			EmitentToPrint = HelpersToResultCodes.GetDescriptionByEmitent(EmitentId);
-			AuthType = message.Substring(140, 1).ToUpper().Equals("F") ? EnumAuthType.Fase2 : EnumAuthType.Fase1;
+			AuthType = message.Substring(140, 1).ToUpper().Equals("F") ? EnumAuthType.Offline : EnumAuthType.Online;
 			AuthCode = message.Substring(141, 8);
 			TotalAmountOfRechargedVouchers = message.Substring(149, 8).ToInt();
 			TotalAmountOfRechargedVouchersSum = message.Substring(157, 12).ToCurrency();
@@ -214,7 +214,7 @@ namespace Resto.Front.Api.SellaRel
 			EmitentDescription = message.Substring(157, 24).Trim();
 			EmitentToPrint = HelpersToResultCodes.GetDescriptionByEmitent(EmitentId);
 			TypoBuno = message.Substring(181, 8);
-			AuthType = message.Substring(189, 1).ToUpper().Equals("F") ? EnumAuthType.Fase2 : EnumAuthType.Fase1;
+			AuthType = message.Substring(189, 1).ToUpper().Equals("F") ? EnumAuthType.Offline : EnumAuthType.Online;
 			AuthCode = message.Substring(190, 8);
 			NumeroTagliValoreUtilizzati = message.Substring(198, 4).ToInt();
 			// Each denomination entry is 20 chars (8-digit count plus 12-digit amount), so every
@@ -352,5 +352,112 @@ namespace Resto.Front.Api.SellaRel
 				yield return str.Substring(i, Math.Min(maxChunkSize, str.Length - i));
 			}
 		}
+	}
+
+	/// <summary>
+	/// The first 45 characters of every record: the terminal's result code at 0 (2 digits), its
+	/// host's result code at 2 (2 digits) and the host's message at 4 (41 characters).
+	/// </summary>
+	public class StatusPPResultAnswerCode {
+		public StatusPPResultAnswerCode() { }
+
+		public StatusPPResultAnswerCode(string message) {
+			Result = message.Substring(0, 2).ToInt();
+			ResultGT = message.Substring(2, 2).ToInt();
+			HostMessage = message.Substring(4, 41).Trim();
+		}
+
+		public int Result { get; set; }
+
+		public int ResultGT { get; set; }
+
+		public string HostMessage { get; set; }
+	}
+
+	/// <summary>
+	/// Payment and refund records: the result codes, then the typology at offset 45 (1 digit).
+	/// </summary>
+	public class StatusPPPaymentRefundPrefix : StatusPPResultAnswerCode {
+		public StatusPPPaymentRefundPrefix(string message) : base(message) {
+			Type = (EnumPagamentoTypology) message.Substring(45, 1).ToInt();
+		}
+
+		/// <summary>
+		/// A debug answer is an approved one for a hand-entered voucher; with debug false nothing
+		/// is set.
+		/// </summary>
+		public StatusPPPaymentRefundPrefix(bool debug) {
+			if (debug) {
+				ResultGT = 1;
+				Type = EnumPagamentoTypology.VoucherHand;
+			}
+		}
+
+		public EnumPagamentoTypology Type { get; set; }
+	}
+
+	/// <summary>
+	/// Voucher payment record from offset 46: data length (4), the voucher's sum (12, cents), the
+	/// change (12), the amount still due (12), date yyMMddHHmmss (12) and issuer id (8).
+	/// </summary>
+	public class StatusPPPaymentVoucher : IStatusPPPayment {
+		public StatusPPPaymentVoucher(string message) {
+			DataLength = message.Substring(46, 4).ToInt();
+			ResultSum = message.Substring(50, 12).ToCurrency();
+			ChangeSum = message.Substring(62, 12).ToCurrency();
+			IntegrSum = message.Substring(74, 12).ToCurrency();
+			Date = DateTime.ParseExact(message.Substring(86, 12), "yyMMddHHmmss", CultureInfo.InvariantCulture);
+			EmitentId = message.Substring(98, 8);
+			EmitentToPrint = HelpersToResultCodes.GetDescriptionByEmitent(EmitentId);
+		}
+
+		/// <summary>
+		/// A hand-entered voucher of voucherSum against the sum left to pay: a surplus is the
+		/// change, a shortfall the amount still due.
+		/// </summary>
+		public StatusPPPaymentVoucher(bool debug, decimal sum, decimal voucherSum, Emitent emitent) {
+			Date = DateTime.Now;
+			ResultSum = voucherSum;
+			ChangeSum = Math.Max(voucherSum - sum, 0m);
+			IntegrSum = Math.Max(sum - voucherSum, 0m);
+			EmitentId = emitent?.Code;
+			EmitentToPrint = emitent?.Description;
+		}
+
+		public decimal ResultSum { get; set; }
+
+		public decimal ChangeSum { get; set; }
+
+		public decimal IntegrSum { get; set; }
+
+		public DateTime Date { get; set; }
+
+		public string EmitentId { get; set; }
+
+		public string EmitentToPrint { get; set; }
+
+		public int DataLength { get; set; }
+	}
+
+	/// <summary>
+	/// Refund record from offset 46: the refunded sum (12, cents), date yyMMddHHmmss (12) and the
+	/// authorisation type (1, "F" where the terminal authorised it offline).
+	/// </summary>
+	public class StatusPPRefund : StatusPPPaymentRefundPrefix {
+		public StatusPPRefund(string message) : base(message) {
+			StornoSum = message.Substring(46, 12).ToCurrency();
+			Date = DateTime.ParseExact(message.Substring(58, 12), "yyMMddHHmmss", CultureInfo.InvariantCulture);
+			AuthType = message.Substring(70, 1).ToUpper().Equals("F") ? EnumAuthType.Offline : EnumAuthType.Online;
+		}
+
+		public StatusPPRefund(bool debug) : base(debug) {
+			Date = DateTime.Now;
+		}
+
+		public EnumAuthType AuthType { get; set; }
+
+		public DateTime Date { get; set; }
+
+		public decimal StornoSum { get; set; }
 	}
 }

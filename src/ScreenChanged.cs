@@ -51,20 +51,20 @@ namespace Resto.Front.Api.SellaRel
 
                     PluginContext.Log.Debug("TryEditCurrentOrder :: Find " + orderItem.Product.Name);
 
-                    // A dish still in Added status can be deleted directly; any other status is
+                    // A dish still in NOT_PRINTED status can be deleted directly; any other status is
                     // treated as printed and needs a removal type.
-                    if (item.Status.Equals(OrderItemStatus.Added))
+                    if (item.Status.Equals(OrderItemStatus.NOT_PRINTED))
                     {
                         editSession.DeleteOrderItem(operationService.GetOrderById(order.Id), orderItem);
                         PluginContext.Log.Debug($"TryEditCurrentOrder ::  OrderId : {order.Id} delete {orderItem.Product.Id} {orderItem.Product.Name}");
                     }
                     else
                     {
-                        // If no active removal type has WriteoffType.None, FirstOrDefault returns
+                        // If no active removal type has WriteoffType.WITHOUT_WRITEOFF, FirstOrDefault returns
                         // null and the next line throws.
-                        var removal = operationService.GetActiveRemovalTypes().FirstOrDefault(s => s.WriteoffType == WriteoffType.None);
+                        var removal = operationService.GetActiveRemovalTypes().FirstOrDefault(s => s.WriteoffType == WriteoffType.WITHOUT_WRITEOFF);
 
-                        if (removal.WriteoffType.Equals(WriteoffType.None))
+                        if (removal.WriteoffType.Equals(WriteoffType.WITHOUT_WRITEOFF))
                         {
                             // Removal is done without write-off, so the dish is taken off the
                             // order with no stock write-off.

@@ -245,13 +245,35 @@ namespace Resto.Front.Api.SellaRel
                     };
                     printer.Print(_slip);
                     break;
+                // Выбор 30000
+                // Отчет о ваучерах более ранней смены
+                case 30000:
+                    if (printer is null)
+                        break;
+
+                    int? _shift_id = viewManager.ShowChooserPopup(Language.SearchReportToOldShift,
+                        PluginHelpers.DBVoucher.GetClosedShifts().Select(s => new CalnoZaPaymentButtonMenu(s.Id, $"{s.Id}: {s.OpenedAt:yyyy-MM-dd HH:mm} - {s.ClosedAt:yyyy-MM-dd HH:mm}")).ToList(),
+                        PluginHelpers.menuSelect)?.Id;
+                    if (_shift_id is null)
+                        break;
+
+                    printer.Print(new ReceiptSlip
+                    {
+                        Doc = PluginHelpers.PrintUsedVouchersInSession(printer, _shift_id.Value, false)
+                    });
+                    break;
+                // Выбор 40000
+                // Отправка неотправленных ваучеров
+                case 40000:
+                    TryToSendUnfinishedVouchers(viewManager);
+                    break;
             }
         }
 
         private void BeforeDoCheque(IOrder order, IOperationService os, IViewManager vm)
         {
             if (Properties.Settings.Default.EnableBeforeDoPrint)
-                if ((order.Status == OrderStatus.New) || (order.Status == OrderStatus.Bill))
+                if ((order.Status == OrderStatus.NEW) || (order.Status == OrderStatus.Bill))
                 {
                     IPrinterRef _pr = PluginContext.Operations.TryGetReceiptChequePrinter(true);
 
