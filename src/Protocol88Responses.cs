@@ -359,7 +359,7 @@ namespace Resto.Front.Api.SellaRel
 	/// host's result code at 2 (2 digits) and the host's message at 4 (41 characters).
 	/// </summary>
 	public class StatusPPResultAnswerCode {
-		public StatusPPResultAnswerCode() { }
+		protected StatusPPResultAnswerCode() { }
 
 		public StatusPPResultAnswerCode(string message) {
 			Result = message.Substring(0, 2).ToInt();

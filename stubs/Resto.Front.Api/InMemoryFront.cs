@@ -62,7 +62,7 @@ namespace Resto.Front.Api.InMemory
         public Log Log { get; }
         public ViewManager ViewManager { get; }
         public Printer ReceiptPrinter { get; }
-        public Printer ChequePrinter { get; set; }
+        public Printer ChequePrinter { get; }
         public CultureInfo Culture { get; set; } = CultureInfo.InvariantCulture;
         public Restaurant Restaurant { get; } = new Restaurant();
         /// <summary>The plug-in's user; without one the front gives plug-ins no credentials.</summary>
@@ -238,9 +238,9 @@ namespace Resto.Front.Api.InMemory
         /// <summary>The live items' sum less the discounts.</summary>
         public decimal ResultSum => Items.Where(i => !i.Deleted).Sum(i => i.ResultSum) - Discounts.Sum(d => d.Sum);
         public DateTime OpenTime { get; } = DateTime.Now;
-        public DateTime? CloseTime { get; set; }
-        public IUser Waiter { get; set; }
-        public IUser Cashier { get; set; }
+        public DateTime? CloseTime { get; }
+        public IUser Waiter { get; }
+        public IUser Cashier { get; }
         public List<Guest> Guests { get; } = new List<Guest> { new Guest() };
         public List<OrderItem> Items { get; } = new List<OrderItem>();
         public List<PaymentItem> Payments { get; } = new List<PaymentItem>();
@@ -339,9 +339,9 @@ namespace Resto.Front.Api.InMemory
 
     public sealed class Restaurant : IRestaurant
     {
-        public string CompanyName { get; set; } = "Sample Company";
-        public string Name { get; set; } = "Sample Restaurant";
-        public string Address { get; set; } = "1 Sample Street";
+        public string CompanyName { get; } = "Sample Company";
+        public string Name { get; } = "Sample Restaurant";
+        public string Address { get; } = "1 Sample Street";
     }
 
     public sealed class OrderEditScreen : IOrderEditScreen { }

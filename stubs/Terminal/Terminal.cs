@@ -145,37 +145,34 @@ namespace Protocol88Terminal
 
         private byte[] Answer(byte[] body)
         {
-            lock (this)
+            if (body.Length == 0)
+                return new[] { NAK };
+            string request = Encoding.ASCII.GetString(body);
+            string record;
+            switch (body[0])
             {
-                if (body.Length == 0)
+                case 12: // status: the last command's record, else ReadyToPayment (2)
+                    byte[] status = pending ?? new byte[] { 12, 2 };
+                    pending = null;
+                    return Frame(status);
+                case 9:
+                    record = Balance();
+                    break;
+                case 8: // typology at 1, the sum in cents at 2, the barcode at 14
+                    decimal sum = long.Parse(request.Substring(2, 12)) / 100m;
+                    record = body[1] == 1 ? CardPayment(sum) : VoucherPayment(request.Substring(14, 50).Trim(), sum);
+                    break;
+                case 10:
+                    record = Refund(request.Substring(14, 50).Trim());
+                    break;
+                case 11: // the day as yyMMdd at 1
+                    record = DayTotal(DateTime.ParseExact(request.Substring(1, 6), "yyMMdd", CultureInfo.InvariantCulture));
+                    break;
+                default:
                     return new[] { NAK };
-                string request = Encoding.ASCII.GetString(body);
-                string record;
-                switch (body[0])
-                {
-                    case 12: // status: the last command's record, else ReadyToPayment (2)
-                        byte[] status = pending ?? new byte[] { 12, 2 };
-                        pending = null;
-                        return Frame(status);
-                    case 9:
-                        record = Balance();
-                        break;
-                    case 8: // typology at 1, the sum in cents at 2, the barcode at 14
-                        decimal sum = long.Parse(request.Substring(2, 12)) / 100m;
-                        record = body[1] == 1 ? CardPayment(sum) : VoucherPayment(request.Substring(14, 50).Trim(), sum);
-                        break;
-                    case 10:
-                        record = Refund(request.Substring(14, 50).Trim());
-                        break;
-                    case 11: // the day as yyMMdd at 1
-                        record = DayTotal(DateTime.ParseExact(request.Substring(1, 6), "yyMMdd", CultureInfo.InvariantCulture));
-                        break;
-                    default:
-                        return new[] { NAK };
-                }
-                pending = new[] { body[0] }.Concat(Encoding.ASCII.GetBytes(record)).ToArray();
-                return new[] { ACK };
             }
+            pending = new[] { body[0] }.Concat(Encoding.ASCII.GetBytes(record)).ToArray();
+            return new[] { ACK };
         }
 
         private string Balance()
