@@ -116,7 +116,7 @@ namespace Protocol88Terminal
             if (rest == null)
                 return null;
             byte[] body = rest.Take(length).ToArray();
-            return body.Aggregate((byte)0, (lrc, b) => (byte)(lrc ^ b)) == rest[length + 1] ? body : new byte[0];
+            return Lrc(body) == rest[length + 1] ? body : new byte[0];
         }
 
         private static byte[] Read(Stream stream, int count)
@@ -139,7 +139,7 @@ namespace Protocol88Terminal
             frame.Add(0x02);
             frame.AddRange(body);
             frame.Add(0x04);
-            frame.Add(body.Aggregate((byte)0, (lrc, b) => (byte)(lrc ^ b)));
+            frame.Add(Lrc(body));
             return frame.ToArray();
         }
 
@@ -177,7 +177,7 @@ namespace Protocol88Terminal
 
         private string Balance()
         {
-            return Header(NotSignificant) + Text("RESTAURANT", 16) + Text("TERM0001", 8) + Text(Card.Number, 16)
+            return Header(NotSignificant) + Site + Text(Card.Number, 16)
                 + Number(Card.Vouchers.Sum(v => v.Count), 8) + Money(Card.Vouchers.Sum(v => v.Count * v.Value)) + "ELE"
                 + Text(Card.Issuer, 8) + Text(Card.Issuer, 24) + AuthType() + Text("", 8) + Number(0, 8) + Money(0)
                 + Text("", 5 * 24) + Number(0, 4);
@@ -202,7 +202,7 @@ namespace Protocol88Terminal
                 takings.Add((DateTime.Now, Card.Issuer, total, paid));
             return Header(HostUnreachable ? HostNotConnected : total > 0 ? Approved : Refused) + "1" + Number(0, 4) + Text(Card.Number, 16)
                 + Number(total, 8) + Money(paid) + Money(Math.Max(paid - sum, 0m)) + Money(Math.Max(sum - paid, 0m)) + Now()
-                + Text("RESTAURANT", 16) + Text("TERM0001", 8) + "ELE" + Text(Card.Issuer, 8) + Text(Card.Issuer, 24) + Text("", 8)
+                + Site + "ELE" + Text(Card.Issuer, 8) + Text(Card.Issuer, 24) + Text("", 8)
                 + AuthType() + Text("", 8) + Number(used.Count, 4) + string.Concat(used.Select(u => Number(u.Count, 8) + Money(u.Value)))
                 + Number(total, 8) + Money(paid) + Text("", 5 * 24) + Number(0, 4);
         }
@@ -237,7 +237,7 @@ namespace Protocol88Terminal
         {
             var issuers = HostUnreachable ? new List<IGrouping<string, (DateTime Date, string Issuer, int Count, decimal Sum)>>()
                 : takings.Where(t => t.Date.Date == day).GroupBy(t => t.Issuer).ToList();
-            return Header(HostUnreachable ? HostNotConnected : Approved) + Text("RESTAURANT", 16) + Text("TERM0001", 8) + Number(issuers.Count, 4)
+            return Header(HostUnreachable ? HostNotConnected : Approved) + Site + Number(issuers.Count, 4)
                 + string.Concat(issuers.Select(i => Text(i.Key, 8) + Text(i.Key, 24) + Text("", 8 + 24) + Number(i.Sum(t => t.Count), 8) + Money(i.Sum(t => t.Sum))));
         }
 
@@ -248,6 +248,9 @@ namespace Protocol88Terminal
             return "00" + Number(hostResult, 2) + Text(message, 41);
         }
 
+        private static byte Lrc(byte[] body) => body.Aggregate((byte)0, (lrc, b) => (byte)(lrc ^ b));
+        /// <summary>The restaurant's code (16) and the terminal's id (8).</summary>
+        private const string Site = "RESTAURANT      TERM0001";
         private string AuthType() => HostUnreachable ? "F" : "N";
         private static string Now() => DateTime.Now.ToString("yyMMddHHmmss", CultureInfo.InvariantCulture);
         private static string Text(string text, int width) => text.PadRight(width).Substring(0, width);
