@@ -72,7 +72,7 @@ namespace Resto.Front.Api.SellaRel
 		/// A card payment: a card that paid with no vouchers is a failure.
 		/// </summary>
 		public static bool GetResultInfo(StatusPPPayment payment, Guid orderId, List<NumeroBuoniUtilizzati> vouchers, IViewManager viewManager, bool showOnlyErrors = false) {
-			if (!GetResultInfo(payment, Language.CanTMakePaymentActionByCard, viewManager, showOnlyErrors))
+			if (!GetResultInfo(payment, Language.CanTMakePaymentActionByCard, viewManager, showOnlyErrors, true))
 				return false;
 			if (vouchers.Any(v => v.NumeroBuoni > 0))
 				return true;
@@ -81,7 +81,7 @@ namespace Resto.Front.Api.SellaRel
 		}
 
 		public static bool GetResultInfo(StatusPPPayment payment, Guid orderId, string barCode, IViewManager viewManager, bool showOnlyErrors = false) {
-			return GetResultInfo(payment, $"{Language.CanTExecutePaymentWithThisVoucherInformation} {barCode}", viewManager, showOnlyErrors);
+			return GetResultInfo(payment, $"{Language.CanTExecutePaymentWithThisVoucherInformation} {barCode}", viewManager, showOnlyErrors, true);
 		}
 
 		public static bool GetResultInfo(StatusPPRefund refund, Guid orderId, string voucherNumber, IViewManager viewManager, bool showOnlyErrors = false) {
@@ -94,10 +94,10 @@ namespace Resto.Front.Api.SellaRel
 
 		/// <summary>
 		/// True where the terminal answered with success. A missing answer or a failure is told to
-		/// the cashier with the result codes and their texts; a success only unless
-		/// showOnlyErrors.
+		/// the cashier with the result codes and their texts, under the operation; a success only
+		/// unless showOnlyErrors, and without the operation where it tells a failure.
 		/// </summary>
-		private static bool GetResultInfo(StatusPPResultAnswerCode answer, string operation, IViewManager viewManager, bool showOnlyErrors) {
+		private static bool GetResultInfo(StatusPPResultAnswerCode answer, string operation, IViewManager viewManager, bool showOnlyErrors, bool operationTellsFailure = false) {
 			if (answer == null) {
 				Tell(viewManager, $"{operation}\n{string.Format(Language.HostAnswerN0, Language.NoConnectionToHost)}");
 				return false;
@@ -109,7 +109,7 @@ namespace Resto.Front.Api.SellaRel
 				return false;
 			}
 			if (!showOnlyErrors)
-				PluginContext.Operations.AddNotificationMessage(text, Name.PaymentSystemName, TimeSpan.FromSeconds(4));
+				PluginContext.Operations.AddNotificationMessage(operationTellsFailure ? text.Substring(operation.Length + 1) : text, Name.PaymentSystemName, TimeSpan.FromSeconds(4));
 			return true;
 		}
 
