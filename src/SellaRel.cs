@@ -283,7 +283,7 @@ namespace Resto.Front.Api.SellaRel
                     foreach (var _i in _order.Items)
                     {
                         if (_i is IOrderProductItem _b)
-                            if (_b.Product.Number.Equals(PluginHelpers.Config.ProductNumber))
+                            if (!_b.Deleted && _b.Product.Number.Equals(PluginHelpers.Config.ProductNumber))
                             {
                                 _change = _b.ResultSum;
                                 break;

@@ -91,6 +91,8 @@ namespace Resto.Front.Api.SellaRel.Tests
                     till.Db.GetVouchersByOrderId(order.Id).Select(v => (v.CardVoucher, v.Type, v.Sum.Value)));
                 Assert.Contains("The voucher exists in the system. Please select another.", till.Screen.ToString());
                 Assert.Contains("Host answer GT 2: Transaction refused", till.Screen.ToString());
+                Assert.Contains(till.Front.Messages, message => message.StartsWith("notification") && message.Contains("APPROVED"));
+                Assert.DoesNotContain(till.Front.Messages, message => message.Contains("APPROVED") && message.Contains("Can't"));
 
                 till.Terminal.HostUnreachable = true;
                 till.Configure(config => config.OfflineToVoucher = true);
@@ -299,8 +301,10 @@ namespace Resto.Front.Api.SellaRel.Tests
         {
             using (var till = new Till())
             {
-                Order order = till.Front.CreateOrder(till.Pasta, till.Surcharge);
-                order.Items[1].Price = 2m;
+                Order order = till.Front.CreateOrder(till.Pasta, till.Surcharge, till.Surcharge);
+                order.Items[1].Price = 3.7m;
+                order.Items[1].Deleted = true;
+                order.Items[2].Price = 2m;
                 till.Handle("BeforeDoCheque", order, till.Front, till.Front.ViewManager);
 
                 XElement slip = till.Front.ChequePrinter.Printed.Single();
