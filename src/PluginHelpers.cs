@@ -102,14 +102,15 @@ namespace Resto.Front.Api.SellaRel
 				Tell(viewManager, $"{operation}\n{string.Format(Language.HostAnswerN0, Language.NoConnectionToHost)}");
 				return false;
 			}
-			string text = $"{operation}\n{string.Format(Language.HostAnswer01HostMessage2, answer.Result, HelpersToResultCodes.GetDescriptionByResult(answer.Result), answer.HostMessage)}\n" +
+			string result = $"{string.Format(Language.HostAnswer01HostMessage2, answer.Result, HelpersToResultCodes.GetDescriptionByResult(answer.Result), answer.HostMessage)}\n" +
 				string.Format(Language.HostAnswerGT01HostMessage2, answer.ResultGT, HelpersToResultCodes.GetDescriptionByResult(answer.ResultGT), answer.HostMessage);
+			string text = $"{operation}\n{result}";
 			if (!HelpersToResultCodes.IsSuccess(answer)) {
 				Tell(viewManager, text);
 				return false;
 			}
 			if (!showOnlyErrors)
-				PluginContext.Operations.AddNotificationMessage(operationTellsFailure ? text.Substring(operation.Length + 1) : text, Name.PaymentSystemName, TimeSpan.FromSeconds(4));
+				PluginContext.Operations.AddNotificationMessage(operationTellsFailure ? result : text, Name.PaymentSystemName, TimeSpan.FromSeconds(4));
 			return true;
 		}
 
