@@ -198,7 +198,7 @@ namespace Resto.Front.Api.SellaRel
 							// the terminal is then stored as PaySent.
 							StatusPPPayment statusPPPayment = protocol88.PaymentByCard((sumInfo - (vouchers?.Sum(s => s.TotalSum) ?? 0m)), order.Number, maximumVouchersOfOrder)?.Payment;
 							//Объявим результат транзакции
-							if (!PluginHelpers.GetResultInfo(statusPPPayment, orderId, ((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).NumeroBuoniUtilizzatiList, viewManager))
+							if (!PluginHelpers.GetResultInfo(statusPPPayment, orderId, (statusPPPayment?.StatusPPPaymentDetail as StatusPPPaymentElectronic)?.NumeroBuoniUtilizzatiList, viewManager))
 								break;
 
 							foreach (var item in ((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).NumeroBuoniUtilizzatiList)
@@ -733,7 +733,7 @@ namespace Resto.Front.Api.SellaRel
 					else
 					{
 						var removalType = operationService.GetActiveRemovalTypes().FirstOrDefault(s => s.WriteoffType == WriteoffType.WITHOUT_WRITEOFF);
-						var writeoffType = removalType.WriteoffType;
+						var writeoffType = removalType?.WriteoffType;
 
 						if (writeoffType.Equals(WriteoffType.WITHOUT_WRITEOFF))
 						{
@@ -743,7 +743,7 @@ namespace Resto.Front.Api.SellaRel
 								operationService.GetOrderById(orderId), new List<IOrderRootItem> { item });
 						}
 						else
-							throw new NotSupportedException($"RecalculateAddons :: Write-off type '{removalType.WriteoffType}' is not supported.");
+							throw new NotSupportedException($"RecalculateAddons :: Write-off type '{removalType?.WriteoffType}' is not supported.");
 
 						PluginContext.Log.Debug($"RecalculateAddons ::  OrderId : {orderId} delete (D) {(item as IOrderProductItem).Product.Id} {(item as IOrderProductItem).Product.Name}");
 
@@ -757,10 +757,11 @@ namespace Resto.Front.Api.SellaRel
 
 			var order = operationService.GetOrderById(orderId);
 
-			// Only payments not of this plugin's type count as "other", since the plugin's own
-			// payments are rebuilt from the voucher table.
+			// Only live payments not of this plugin's type count as "other", since the plugin's own
+			// payments are rebuilt from the voucher table; deleted and pending ones are left out.
 			decimal otherPayments = order.Payments?
-						.Where(p => p.Type.Id != SellaRel.PaymentType.Id)
+						.Where(p => p.Status != PaymentStatus.DELETED && p.Status != PaymentStatus.PENDING
+						 && p.Type.Id != SellaRel.PaymentType.Id)
 						.Sum(s => s.Sum) ?? 0m;
 			PluginContext.Log.Debug($"RecalculateAddons :: Sum of other payments {otherPayments}");
 

@@ -74,7 +74,7 @@ namespace Resto.Front.Api.SellaRel
 		public static bool GetResultInfo(StatusPPPayment payment, Guid orderId, List<NumeroBuoniUtilizzati> vouchers, IViewManager viewManager, bool showOnlyErrors = false) {
 			if (!GetResultInfo(payment, Language.CanTMakePaymentActionByCard, viewManager, showOnlyErrors, true))
 				return false;
-			if (vouchers.Any(v => v.NumeroBuoni > 0))
+			if (vouchers?.Any(v => v.NumeroBuoni > 0) == true)
 				return true;
 			Tell(viewManager, Language.HostAnswerNNoExistsVouchersOrSumEquals000);
 			return false;

@@ -48,7 +48,7 @@ namespace Resto.Front.Api.SellaRel
 			if (this.tcpClient != null) {
 				this.Dispose();
 			}
-			this.tcpClient = new TcpClient();
+			this.tcpClient = new TcpClient { ReceiveTimeout = (int) PluginHelpers.Config.TerminalTimeout * 1000 };
 			if (notify) {
 				this.Status?.Invoke(EnumProtocol88Status.ConnectionWithPinpad.ToString(), this.viewManager);
 			}

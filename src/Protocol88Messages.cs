@@ -132,8 +132,8 @@ namespace Resto.Front.Api.SellaRel
 		/// <summary>
 		/// Returns null for any reply it cannot frame, which callers treat as "keep polling". The
 		/// four ASCII digits after SOH count the body plus 2; the payload starts after the 6-byte
-		/// SOH+length+STX header. Subtracting 1 drops the trailing ETX, so the first payload byte
-		/// is the command code and the rest is the ASCII record.
+		/// SOH+length+STX header. Subtracting 2 leaves the body without the trailing ETX, so the
+		/// first payload byte is the command code and the rest is the ASCII record.
 		/// </summary>
 		public static StatusPPAnswer StatusPPParse(byte[] messageFull) {
 			if (messageFull == null || messageFull.Length < 6) {
@@ -145,7 +145,7 @@ namespace Resto.Front.Api.SellaRel
 			long count;
 
 			try {
-				count = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(count_b)) - 1;
+				count = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(count_b)) - 2;
 			} catch {
 				return null;
 			}

@@ -102,9 +102,9 @@ namespace Resto.Front.Api.SellaRel
 		public string Text { get; set; }
 
 		/// <summary>
-		/// Splits the block into 25-char rows: a digit type followed by 24 text characters. Type 3
-		/// marks a 48-char row and skips a further 24 characters; types 3 to 9 other than 3 read 48
-		/// chars but advance only 25. A non-digit type byte skips its 25-char slot.
+		/// Splits the block into 25-char rows: a digit type followed by 24 text characters. Types 3
+		/// to 9 mark a 48-char row and skip a further 24 characters. A non-digit type byte skips its
+		/// 25-char slot.
 		/// </summary>
 		public static List<StatusPPBalanceClashRow> GetList(string message) {
 			List<StatusPPBalanceClashRow> result = new List<StatusPPBalanceClashRow>();
@@ -116,7 +116,7 @@ namespace Resto.Front.Api.SellaRel
 						Text = message.Substring(i + 1, length < 3 ? 24 : 48).Trim()
 					});
 
-					if (length == 3) {
+					if (length >= 3) {
 						i += 24;
 					}
 				}

@@ -61,10 +61,10 @@ namespace Resto.Front.Api.SellaRel
                     else
                     {
                         // If no active removal type has WriteoffType.WITHOUT_WRITEOFF, FirstOrDefault returns
-                        // null and the next line throws.
+                        // null and the write-off is refused as not supported.
                         var removal = operationService.GetActiveRemovalTypes().FirstOrDefault(s => s.WriteoffType == WriteoffType.WITHOUT_WRITEOFF);
 
-                        if (removal.WriteoffType.Equals(WriteoffType.WITHOUT_WRITEOFF))
+                        if (removal?.WriteoffType == WriteoffType.WITHOUT_WRITEOFF)
                         {
                             // Removal is done without write-off, so the dish is taken off the
                             // order with no stock write-off.
@@ -72,7 +72,7 @@ namespace Resto.Front.Api.SellaRel
                         }
                         else
                         {
-                            throw new NotSupportedException($"TryEditCurrentOrder :: Write-off type '{removal.WriteoffType}' is not supported.");
+                            throw new NotSupportedException($"TryEditCurrentOrder :: Write-off type '{removal?.WriteoffType}' is not supported.");
                         }
 
                         PluginContext.Log.Debug($"RecalculateAddons ::  OrderId : {order.Id} delete (D) {orderItem.Product.Id} {orderItem.Product.Name}");
@@ -107,9 +107,8 @@ namespace Resto.Front.Api.SellaRel
 
             foreach (var voucher in vouchers)
             {
-                // The first voucher with no card code ends the whole loop, so vouchers listed
-                // after it are left unrefunded.
-                if (string.IsNullOrEmpty(voucher.CardVoucher)) break;
+                // A voucher with no card code is skipped; the vouchers after it are still refunded.
+                if (string.IsNullOrEmpty(voucher.CardVoucher)) continue;
 
                 EnumVoucherState state = EnumVoucherState.RefundSent;
                 EnumAuthType authType = EnumAuthType.Online;

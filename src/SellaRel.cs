@@ -559,6 +559,11 @@ namespace Resto.Front.Api.SellaRel
 
                 PluginHelpers.DBVoucher.AddChangeToOrder(obj.order.Id, _qs);
                 PluginContext.Log.Info(string.Format(Language.ChangeFromOrder0SuccessfulAddedTo1, _qs.OrderId, obj.order.Id));
+                return true;
+            }
+            catch (JsonException)
+            {
+                return false;
             }
             catch (Exception ex)
             {

@@ -4,8 +4,11 @@ using System.Data.Linq;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Orders;
@@ -158,8 +161,11 @@ namespace Resto.Front.Api.SellaRel.Tests
                 till.AddVoucher(order.Id, "P3", 4m);
                 till.Db.AddGroupIdToNullByOrderId(order.Id);
                 var added = new PaymentItem(till.CalnoZa, 10m);
+                var deletedCash = new PaymentItem(till.Front.PaymentTypes[0], 1m) { Status = PaymentStatus.DELETED };
+                order.Payments.Add(deletedCash);
                 order.Payments.Add(added);
                 PaymentAdded(till, order, added);
+                order.Payments.Remove(deletedCash);
 
                 Assert.Equal(new[] { 5m, 7m }, order.Payments.Select(p => p.Sum).OrderBy(sum => sum));
                 Assert.All(order.Payments, p => Assert.True(p.IsExternal));
@@ -231,6 +237,16 @@ namespace Resto.Front.Api.SellaRel.Tests
                 Printer printer = till.Front.ReceiptPrinter;
                 Menu(till, "1");
                 Assert.Contains("Card number: ************5678\nVouchers: 5\nSum: 15.00", till.Screen.ToString());
+                var silentTerminal = new TcpListener(IPAddress.Loopback, 0);
+                silentTerminal.Start();
+                till.Configure(config => (config.TerminalPort, config.TerminalTimeout) = (((IPEndPoint)silentTerminal.LocalEndpoint).Port, 1));
+                PluginHelpers.ReloadConfig();
+                Task balance = Task.Run(() => Menu(till, "1"));
+                Assert.Equal(0, Task.WaitAny(new[] { balance }, TimeSpan.FromSeconds(30)));
+                Assert.IsType<PaymentActionFailedException>(balance.Exception.InnerException);
+                silentTerminal.Stop();
+                till.Configure(config => (config.TerminalPort, config.TerminalTimeout) = (till.Terminal.Port, 15));
+                PluginHelpers.ReloadConfig();
 
                 till.AddVoucher(till.Front.CreateOrder(till.Pasta).Id, "P1", 5m);
                 Menu(till, "2");
@@ -324,7 +340,9 @@ namespace Resto.Front.Api.SellaRel.Tests
             {
                 string code = till.Db.UpdateOrder(Guid.NewGuid(), 2m, DateTime.Now.AddDays(1));
                 Order order = till.Front.CreateOrder(till.Pasta);
-                Assert.False(Scan(till, code.Trim('{', '}'), order));
+                Assert.False(Scan(till, "4006381333931", order));
+                Assert.DoesNotContain("[error]", till.Screen.ToString());
+                Assert.True(Scan(till, code.Trim('{', '}'), order));
                 Assert.Equal(6.5m, order.ResultSum);
 
                 Scan(till, code, till.Front.CreateOrder(till.Pasta));
@@ -357,13 +375,18 @@ namespace Resto.Front.Api.SellaRel.Tests
             {
                 Order order = till.Front.CreateOrder(till.Pasta, till.Water, till.Surcharge);
                 order.Items[2].Status = OrderItemStatus.PRINTED;
+                till.AddVoucher(order.Id, "", 1m);
                 till.Collect(order, "2", "P1", "5");
                 till.Front.CurrentOrder = order;
+                List<RemovalType> removalTypes = till.Front.RemovalTypes.ToList();
+                till.Front.RemovalTypes.Clear();
+                Assert.Throws<NotSupportedException>(() => new ScreenChanged().OnNext(new OrderEditScreen()));
+                till.Front.RemovalTypes.AddRange(removalTypes);
                 new ScreenChanged().OnNext(new OrderEditScreen());
 
                 Assert.True(order.Items[2].Deleted);
-                Assert.Empty(till.Db.GetVouchersByOrderId(order.Id));
-                Assert.Equal((int)EnumVoucherState.RefundSent, till.Db.GetVoucherById(1).State);
+                Assert.Equal("", Assert.Single(till.Db.GetVouchersByOrderId(order.Id)).CardVoucher);
+                Assert.Equal((int)EnumVoucherState.RefundSent, till.Db.GetVoucherById(2).State);
             }
         }
 

@@ -15,7 +15,7 @@ namespace Resto.Front.Api.SellaRel.Tests
 
         private static string Balance(int vouchers, string cents) => Header("06") + "RESTAURANT".PadRight(16) + "TERM0001" + "1234567812345678"
             + vouchers.ToString("00000000") + cents + "ELE" + "ISSUER01" + "ISSUER01".PadRight(24) + "F" + "AUTH0001" + "00000000" + "000000000000"
-            + new string(' ', 120) + "0025" + "1" + "Thank you".PadRight(24);
+            + new string(' ', 120) + "0074" + "4" + "Logo".PadRight(48) + "1" + "Thank you".PadRight(24);
 
         private static StatusPPAnswer Parse(byte command, string record) =>
             Protocol88Messages.StatusPPParse(Protocol88Packets.ParseMessage(new[] { command }.Concat(Encoding.ASCII.GetBytes(record)).ToArray()));
@@ -37,6 +37,7 @@ namespace Resto.Front.Api.SellaRel.Tests
             Assert.Null(Protocol88Messages.StatusPPParse(null));
             Assert.Null(Protocol88Messages.StatusPPParse(frame.Take(5).ToArray()));
             Assert.Null(Protocol88Messages.StatusPPParse(frame.Take(7).ToArray()));
+            Assert.Null(Protocol88Messages.StatusPPParse(Protocol88Packets.ParseMessage(new byte[] { 12 })));
             frame[3] = (byte)'x';
             Assert.Null(Protocol88Messages.StatusPPParse(frame));
         }
@@ -45,9 +46,9 @@ namespace Resto.Front.Api.SellaRel.Tests
         public void Records_AreReadBackAtTheirOffsets()
         {
             StatusPPBalance balance = Parse(9, Balance(5, "000000001500")).Balance;
-            Assert.Equal((6, "HOST MESSAGE", "TERM0001", "1234567812345678", 5, 15m, "ISSUER01", EnumAuthType.Offline, "Thank you"),
+            Assert.Equal((6, "HOST MESSAGE", "TERM0001", "1234567812345678", 5, 15m, "ISSUER01", EnumAuthType.Offline, "Logo|Thank you"),
                 (balance.ResultGT, balance.HostMessage, balance.TerminalId, balance.CardNumber, balance.NumberOfVouchersAvailiable, balance.DisposableSum,
-                balance.EmitentToPrint, balance.AuthType, balance.ClashRows.Single().Text));
+                balance.EmitentToPrint, balance.AuthType, string.Join("|", balance.ClashRows.Select(r => r.Text))));
 
             StatusPPPayment card = Parse(8, Header("01") + "1" + "0000" + "1234567812345678" + "00000003" + "000000001100" + "000000000100" + "000000000000"
                 + "261214093000" + "RESTAURANT".PadRight(16) + "TERM0001" + "ELE" + "ISSUER01" + "ISSUER01".PadRight(24) + "00000001" + "N" + "AUTH0001"
