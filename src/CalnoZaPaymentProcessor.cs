@@ -314,12 +314,12 @@ namespace Resto.Front.Api.SellaRel
 							if (!PluginHelpers.GetResultInfo(statusPPPayment, orderId, barCode, viewManager))
 							{
 								// When the terminal rejects the voucher, it is dropped unless
-								// OfflineToVoucher is on. In that case it is stored as PayUnsent
+								// OfflineToVoucher is on and an answer came. Then it is stored as PayUnsent
 								// with a fixed sum. Any excess is stored as change and any
 								// shortfall as the amount still to pay. For example, 5.00 left
 								// against 3.50 gives 1.50 still to pay, and 2.00 left gives 1.50
 								// change.
-								if (!PluginHelpers.Config.OfflineToVoucher)
+								if (!PluginHelpers.Config.OfflineToVoucher || statusPPPayment == null)
 									break;
 								PluginContext.Log.Warn("Offline mode to voucher enabled");
 								if (statusPPPayment.StatusPPPaymentDetail is StatusPPPaymentVoucher statusPPPaymentVoucher)
@@ -573,11 +573,11 @@ namespace Resto.Front.Api.SellaRel
 
 			foreach (var item in vchs)
 			{
-				// The first voucher with an empty number stops the loop, and the vouchers after it
-				// are left untouched.
+				// A voucher with an empty number is skipped; the vouchers after it are still
+				// refunded.
 				if (string.IsNullOrEmpty(item.CardVoucher))
 				{
-					break;
+					continue;
 				}
 				EnumVoucherState state2 = EnumVoucherState.RefundSent;
 				EnumAuthType type = EnumAuthType.Online;
@@ -591,7 +591,7 @@ namespace Resto.Front.Api.SellaRel
 					if (!PluginHelpers.GetResultInfo(refund, order.Id, item.CardVoucher, null, true))
 					{
 						state2 = EnumVoucherState.RefundUnsent;
-						type = refund.AuthType;
+						type = refund?.AuthType ?? type;
 					}
 					else
 						date = refund.Date;

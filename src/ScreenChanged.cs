@@ -127,7 +127,7 @@ namespace Resto.Front.Api.SellaRel
                         // On failure the voucher is stored as RefundUnsent with the terminal's
                         // auth type; on success the terminal's date replaces the local time.
                         state = EnumVoucherState.RefundUnsent;
-                        authType = result.AuthType;
+                        authType = result?.AuthType ?? authType;
                     }
                     else
                     {

@@ -216,12 +216,13 @@ namespace Resto.Front.Api.SellaRel.Tests
             using (var till = new Till())
             {
                 Order order = till.Front.CreateOrder(till.Pasta, till.Water);
+                till.AddVoucher(order.Id, "", 1m);
                 till.Collect(order, "2", "P1", "5");
                 till.AddVoucher(order.Id, "1234567812345678", 4.5m, EnumPagamentoTypology.Card, issuer: "ISSUER01");
                 till.Processor.ReturnPayment(9.5m, order.Id, till.CalnoZa.Id, Guid.NewGuid(), new PointOfSale(), till.Front.PluginUser,
                     till.Front.ReceiptPrinter, till.Front.ViewManager, new PaymentDataContext());
 
-                Assert.Equal(new[] { "1234567812345678" }, till.Db.GetVouchersByOrderId(order.Id).Select(v => v.CardVoucher));
+                Assert.Equal(new[] { "", "1234567812345678" }, till.Db.GetVouchersByOrderId(order.Id).Select(v => v.CardVoucher));
                 Assert.Contains(till.Front.Messages, message => message.StartsWith("error") && message.Contains("electronic payments were found"));
                 string slip = till.Front.ReceiptPrinter.Printed.Single().ToString();
                 Assert.Contains("P1 ISSUER02", slip);
