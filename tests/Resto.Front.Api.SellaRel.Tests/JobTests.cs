@@ -246,8 +246,6 @@ namespace Resto.Front.Api.SellaRel.Tests
                 Assert.Equal(0, Task.WaitAny(new[] { balance }, TimeSpan.FromSeconds(30)));
                 Assert.IsType<PaymentActionFailedException>(balance.Exception.InnerException);
                 silentTerminal.Stop();
-                till.Configure(config => (config.TerminalPort, config.TerminalTimeout) = (till.Terminal.Port, 15));
-                PluginHelpers.ReloadConfig();
 
                 till.AddVoucher(till.Front.CreateOrder(till.Pasta).Id, "P1", 5m);
                 Menu(till, "2");
