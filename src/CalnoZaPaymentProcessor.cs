@@ -241,7 +241,7 @@ namespace Resto.Front.Api.SellaRel
 						string barCode = string.Empty;
 
 						#region get number of voucher
-						// N.3 Lettura codice a barre del singolo BP
+						// Lettura codice a barre del singolo BP
 						IInputDialogResult inputDialogResult = viewManager.ShowExtendedKeyboardDialog(
 												   $"Please enter voucher no. {(vouchers != null ? vouchers.Count() : 0) + 1} :",
 												   "",
@@ -267,8 +267,6 @@ namespace Resto.Front.Api.SellaRel
 						// An empty barcode adds nothing and only returns to the menu.
 						if (!string.IsNullOrEmpty(barCode))
 						{
-							// N.4 + VCH.DB.14+
-							// VCH.DB.15.1
 							if (PluginHelpers.DBVoucher.VoucherExists(barCode, null, EnumPagamentoTypology.Voucher))
 							{
 								PluginContext.Log.Warn(
@@ -286,7 +284,7 @@ namespace Resto.Front.Api.SellaRel
 							{
 								decimal debugVoucherSum = 0m;
 								tipology = EnumPagamentoTypology.VoucherHand;
-								if (PluginHelpers.DBVoucher.VoucherExists(barCode, emitent?.Code, tipology)) // VCH.DB.15.2
+								if (PluginHelpers.DBVoucher.VoucherExists(barCode, emitent?.Code, tipology))
 								{
 									PluginContext.Log.Warn(
 									$"Voucher {barCode} added earlier.");
