@@ -237,7 +237,7 @@ namespace Resto.Front.Api.SellaRel
 					// result aborts the payment.
 					case 20000: //Paper voucher
 						Emitent emitent = null;
-						int i = 1;
+						int count = 1;
 						string barCode = string.Empty;
 
 						#region get number of voucher
@@ -344,7 +344,7 @@ namespace Resto.Front.Api.SellaRel
 							// The voucher counter passed here is always 1, so each paper voucher
 							// is its own row.
 							PluginHelpers.DBVoucher.AddVoucherInOrder(order.Id, order.Number,
-								   i,
+								   count,
 								   ((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).EmitentToPrint,
 								   ((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).EmitentId,
 								   ((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).ResultSum,
@@ -366,31 +366,31 @@ namespace Resto.Front.Api.SellaRel
 
 						// Only Type 2 rows are offered for deletion, which are the paper vouchers
 						// recorded through this menu.
-						PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId).Where(t2 => t2.Type == 2).ToList()
+						PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId).Where(v => v.Type == 2).ToList()
 							.ForEach(vchr =>
 							{
 								items.Add(new CalnoZaPaymentButtonMenu(vchr.Id, vchr.CardVoucher + " (" + vchr.Emitent + ")"));
 							});
 
-						var index = viewManager.ShowChooserPopup(
+						var chosen = viewManager.ShowChooserPopup(
 							Language.CalnoZaPaymentProcessor_CollectData_SelectVoucherToDelete,
 						items, PluginHelpers.menuSelect, null, ButtonWidth.SHORT);
 
-						if (index == null)
+						if (chosen == null)
 							break;
 
 						StatusPPRefund refundResult;
 						string voucherIdInDb =
-							PluginHelpers.DBVoucher.GetVoucherById(index.Id).CardVoucher;
+							PluginHelpers.DBVoucher.GetVoucherById(chosen.Id).CardVoucher;
 
 						// A "DBG" voucher is refunded locally without calling the terminal.
-						if (index.Name.ToUpper().StartsWith("DBG"))
+						if (chosen.Name.ToUpper().StartsWith("DBG"))
 							refundResult = new StatusPPRefund(true);
 						else
 							refundResult =
 								protocol88.RefundByVoucher(sumInfo, order.Number, voucherIdInDb)
 									.Refund;
-						EnumVoucherState state2 = EnumVoucherState.RefundSent;
+						EnumVoucherState refundState = EnumVoucherState.RefundSent;
 						DateTime date = DateTime.Now;
 						EnumAuthType type = EnumAuthType.Online;
 						// On a failed refund the voucher stays unless OfflineToVoucher is on. Then
@@ -403,20 +403,20 @@ namespace Resto.Front.Api.SellaRel
 								break;
 							PluginContext.Log.Warn("Offline mode to voucher enabled");
 
-							if (refundResult is StatusPPRefund session)
+							if (refundResult is StatusPPRefund refund)
 							{
-								if (session.AuthType.Equals(EnumAuthType.Offline))
+								if (refund.AuthType.Equals(EnumAuthType.Offline))
 								{
-									state2 = EnumVoucherState.RefundUnsent;
-									type = session.AuthType;
+									refundState = EnumVoucherState.RefundUnsent;
+									type = refund.AuthType;
 								}
 							}
 						}
 						else date = refundResult.Date;
 
-						if (PluginHelpers.DBVoucher.DelVoucherInOrder(orderId, type, voucherIdInDb, state2, date, cashier.Name))
+						if (PluginHelpers.DBVoucher.DelVoucherInOrder(orderId, type, voucherIdInDb, refundState, date, cashier.Name))
 						{
-							PluginContext.Operations.AddNotificationMessage(string.Format(Language.CalnoZaPaymentProcessor_CollectData_Voucher0HasRefundedWithState1, index.Id, state2),
+							PluginContext.Operations.AddNotificationMessage(string.Format(Language.CalnoZaPaymentProcessor_CollectData_Voucher0HasRefundedWithState1, chosen.Id, refundState),
 													 "CalnoZaPayment", TimeSpan.FromSeconds(4));
 						}
 
@@ -486,11 +486,11 @@ namespace Resto.Front.Api.SellaRel
 			if (cancel)
 				throw new PaymentActionFailedException(Language.CalnoZaPaymentProcessor_CollectData_OperationHaltedByUser);
 
-			var vouchers2 = PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId);
+			var addedVouchers = PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId);
 
 			// If no vouchers were collected, an existing payment of this type means there is one
 			// already on the bill, so the method just returns. Otherwise the payment is cancelled.
-			if (!vouchers2.Any())
+			if (!addedVouchers.Any())
 			{
 				PluginContext.Log.Info("Vouchers not added.");
 				if (order.Payments.Any(p => p.Type.Id == paymentTypeId))
@@ -506,7 +506,7 @@ namespace Resto.Front.Api.SellaRel
 			PluginHelpers.DBVoucher.AddGroupIdToNullByOrderId(orderId);
 
 			PluginContext.Log.Info(
-				$"Added {vouchers2.Count()}: {string.Join(", ", vouchers2.Select(v => (v.Type == 1 ? v.CardVoucher + " " : string.Empty)  + " " + v.CardVoucher))}");
+				$"Added {addedVouchers.Count()}: {string.Join(", ", addedVouchers.Select(v => (v.Type == 1 ? v.CardVoucher + " " : string.Empty)  + " " + v.CardVoucher))}");
 		}
 		/// <summary>
 		/// Emergency cancellation of a payment. Not supported, the call is only logged.
@@ -577,7 +577,7 @@ namespace Resto.Front.Api.SellaRel
 				{
 					continue;
 				}
-				EnumVoucherState state2 = EnumVoucherState.RefundSent;
+				EnumVoucherState state = EnumVoucherState.RefundSent;
 				EnumAuthType type = EnumAuthType.Online;
 				DateTime date = DateTime.Now;
 
@@ -588,7 +588,7 @@ namespace Resto.Front.Api.SellaRel
 					//ничего страшного если вернуть ваучер не получится, просто оставить его в таблице с неактивным статусом
 					if (!PluginHelpers.GetResultInfo(refund, order.Id, item.CardVoucher, null, true))
 					{
-						state2 = EnumVoucherState.RefundUnsent;
+						state = EnumVoucherState.RefundUnsent;
 						type = refund?.AuthType ?? type;
 					}
 					else
@@ -596,9 +596,9 @@ namespace Resto.Front.Api.SellaRel
 				}
 				// Deletion is recorded under the order's waiter, because no cashier is passed in
 				// here.
-				if (PluginHelpers.DBVoucher.DelVoucherInOrder(order.Id, type, item.CardVoucher, state2, date, order.Waiter.Name))
+				if (PluginHelpers.DBVoucher.DelVoucherInOrder(order.Id, type, item.CardVoucher, state, date, order.Waiter.Name))
 				{
-					PluginContext.Operations.AddNotificationMessage(string.Format(Language.Voucher0HasRefundedWithState1, item.CardVoucher, state2),
+					PluginContext.Operations.AddNotificationMessage(string.Format(Language.Voucher0HasRefundedWithState1, item.CardVoucher, state),
 											 "CalnoZaPayment", TimeSpan.FromSeconds(4));
 				}
 
@@ -637,9 +637,9 @@ namespace Resto.Front.Api.SellaRel
 				// если в этот заказ было добавлено ваучерное блюдо, то его необходимо удалить
 				if (specialProduct != null)
 				{
-					var editSession2 = operationService.CreateEditSession();
-					editSession2.DeleteOrderItem(operationService.GetOrderById(order.Id), specialProduct);
-					Extensions.SubmitChanges(operationService, editSession2);
+					var dishSession = operationService.CreateEditSession();
+					dishSession.DeleteOrderItem(operationService.GetOrderById(order.Id), specialProduct);
+					Extensions.SubmitChanges(operationService, dishSession);
 				}
 
 				// если оплата была добавлена в заказ, то её необходимо удалить
@@ -647,13 +647,13 @@ namespace Resto.Front.Api.SellaRel
 				{
 					foreach (var paymentItemToRemove in operationService.GetOrderById(order.Id).Payments.Where(p => p.Type.Id == paymentTypeId))
 					{
-						var editSession3 = operationService.CreateEditSession();
+						var paymentSession = operationService.CreateEditSession();
 						if (paymentItemToRemove.IsExternal)
-							editSession3.DeleteExternalPaymentItem(paymentItemToRemove, operationService.GetOrderById(order.Id));
+							paymentSession.DeleteExternalPaymentItem(paymentItemToRemove, operationService.GetOrderById(order.Id));
 						else
-							editSession3.DeletePaymentItem(paymentItemToRemove, operationService.GetOrderById(order.Id));
+							paymentSession.DeletePaymentItem(paymentItemToRemove, operationService.GetOrderById(order.Id));
 
-						Extensions.SubmitChanges(operationService, editSession3);
+						Extensions.SubmitChanges(operationService, paymentSession);
 					}
 				}
 
@@ -700,8 +700,8 @@ namespace Resto.Front.Api.SellaRel
 
 				if (editSession.HasChanges)
 				{
-					var transactionResult2 = Extensions.SubmitChanges(operationService, editSession);
-					PluginHelpers.DBVoucher.UpdatePaymentItem(item, transactionResult2.Get(id).Id);
+					var transactionResult = Extensions.SubmitChanges(operationService, editSession);
+					PluginHelpers.DBVoucher.UpdatePaymentItem(item, transactionResult.Get(id).Id);
 				}
 
 			}

@@ -242,7 +242,7 @@ namespace Resto.Front.Api.SellaRel
 		/// </summary>
 		private StatusPPAnswer GetStatusInCycle(bool readyToPayment = false, bool inProgress = false, bool showMessages = true, int timer = 15) {
 			PluginContext.Log.Debug("Protocol88.GetStatusInCycle started.");
-			int d = 0;
+			int polls = 0;
 
 			StatusPPAnswer statusAnswer;
 			bool operationInProgress;
@@ -254,8 +254,8 @@ namespace Resto.Front.Api.SellaRel
 
 				Thread.Sleep(2000);
 
-				d++;
-				if (d > timer) {
+				polls++;
+				if (polls > timer) {
 					return statusAnswer;
 				}
 
@@ -282,11 +282,11 @@ namespace Resto.Front.Api.SellaRel
 			if (message[0] == Protocol88Packets.ACK || message[0] == Protocol88Packets.NAK) {
 				Array.Copy(message, 0, body, 0, count);
 			} else {
-				int soh    = 6;
+				int framing = 6;
 				byte[] count_b = new byte[4];
 				Array.Copy(message, 1, count_b, 0, 4);
 
-				count = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(count_b)) + soh;
+				count = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(count_b)) + framing;
 				count = Math.Max(0, Math.Min(count, message.Length));
 				body  = new byte[count];
 				Array.Copy(message, 0, body, 0, count);

@@ -97,11 +97,11 @@ namespace Resto.Front.Api.SellaRel
                 throw new PaymentSystemRegistrationException(Language.PluginConfiguredTwiceOrMore);
             }
 
-            CultureInfo browserCulture = PluginContext.Operations.GetHostTerminalSettings().Culture;
-            Thread.CurrentThread.CurrentUICulture = browserCulture;
-            Thread.CurrentThread.CurrentCulture = browserCulture;
-            CultureInfo.DefaultThreadCurrentUICulture = browserCulture;
-            CultureInfo.DefaultThreadCurrentCulture = browserCulture;
+            CultureInfo terminalCulture = PluginContext.Operations.GetHostTerminalSettings().Culture;
+            Thread.CurrentThread.CurrentUICulture = terminalCulture;
+            Thread.CurrentThread.CurrentCulture = terminalCulture;
+            CultureInfo.DefaultThreadCurrentUICulture = terminalCulture;
+            CultureInfo.DefaultThreadCurrentCulture = terminalCulture;
 
             // Пытаемся создать базу данных
             SQL40.Initialize();
@@ -275,17 +275,17 @@ namespace Resto.Front.Api.SellaRel
             if (Properties.Settings.Default.EnableBeforeDoPrint)
                 if ((order.Status == OrderStatus.NEW) || (order.Status == OrderStatus.Bill))
                 {
-                    IPrinterRef _pr = PluginContext.Operations.TryGetReceiptChequePrinter(true);
+                    IPrinterRef _printer = PluginContext.Operations.TryGetReceiptChequePrinter(true);
 
                     IOrder _order = PluginContext.Operations.TryGetOrderById(order.Id);
 
                     decimal? _change = null;
-                    foreach (var _i in _order.Items)
+                    foreach (var _orderItem in _order.Items)
                     {
-                        if (_i is IOrderProductItem _b)
-                            if (!_b.Deleted && _b.Product.Number.Equals(PluginHelpers.Config.ProductNumber))
+                        if (_orderItem is IOrderProductItem _productItem)
+                            if (!_productItem.Deleted && _productItem.Product.Number.Equals(PluginHelpers.Config.ProductNumber))
                             {
-                                _change = _b.ResultSum;
+                                _change = _productItem.ResultSum;
                                 break;
                             }
                     }
@@ -293,10 +293,10 @@ namespace Resto.Front.Api.SellaRel
                     if (_change != null)
                     {
                         var _doc = new XElement("doc");
-                        IRestaurant _brest = PluginContext.Operations.GetHostRestaurant();
-                        _doc.Add(new XElement("center", _brest.CompanyName));
-                        _doc.Add(new XElement("center", _brest.Name));
-                        _doc.Add(new XElement("center", _brest.Address));
+                        IRestaurant _restaurant = PluginContext.Operations.GetHostRestaurant();
+                        _doc.Add(new XElement("center", _restaurant.CompanyName));
+                        _doc.Add(new XElement("center", _restaurant.Name));
+                        _doc.Add(new XElement("center", _restaurant.Address));
                         _doc.Add(new XElement("pair",
                             new XAttribute("left", "Order No."),
                             new XAttribute("right", order.Number)));
@@ -343,15 +343,15 @@ namespace Resto.Front.Api.SellaRel
                                 }
                         } catch { };
 
-                        var _sl = new Document
+                        var _document = new Document
                         {
                             Markup = _doc
                         };
 
-                        if (_pr != null)
+                        if (_printer != null)
                         {
                             PluginContext.Log.Debug($"Try to print.");
-                            os.Print(_pr, _sl);
+                            os.Print(_printer, _document);
                             PluginContext.Log.Debug($"Printed.");
                         }
                         else
@@ -382,33 +382,33 @@ namespace Resto.Front.Api.SellaRel
                             PluginContext.Log.Warn($"|-Order {_orders[i].OrderNumber} ({_orders[i].OrderId}) found {_voucher_in_order_to_pay.Count()} pay(s).");
                             PluginContext.Log.Warn($"|--Try to refund...");
 
-                            for (int i2 = 0; i2 < _voucher_in_order_to_pay.Count(); i2++)
+                            for (int j = 0; j < _voucher_in_order_to_pay.Count(); j++)
                             {
                                 List<Vouchers> _voucher_by_order = PluginHelpers.DBVoucher.GetVouchersByOrderId(_orders[i].OrderId);
 
                                 StatusPPPayment _result = _protocol88.PaymentByVoucher(
                                     (_order.ResultSum - _voucher_by_order?.Sum(s => s.Sum)) ?? 0,
                                     _orders[i].OrderNumber.Value,
-                                    _voucher_in_order_to_pay[i2].CardVoucher).Payment;
+                                    _voucher_in_order_to_pay[j].CardVoucher).Payment;
 
                                 // Если что-то изменилось, временно данные сбрасываются в плагине(в функции) и в конце сохраняются....
                                 if (PluginHelpers.GetResultInfo(_result,
                                     _order.Id,
-                                    _voucher_in_order_to_pay[i2].CardVoucher,
+                                    _voucher_in_order_to_pay[j].CardVoucher,
                                     vm,
                                     false))
                                 {
 
-                                    PluginHelpers.DBVoucher.UpdateVoucherStateInOrder(_voucher_in_order_to_pay[i2].CardVoucher,
+                                    PluginHelpers.DBVoucher.UpdateVoucherStateInOrder(_voucher_in_order_to_pay[j].CardVoucher,
                                         ((StatusPPPaymentVoucher)_result.StatusPPPaymentDetail).ResultSum,
                                         ((StatusPPPaymentVoucher)_result.StatusPPPaymentDetail).Date,
                                         EnumVoucherState.PaySent);
 
-                                    PluginContext.Log.Warn($"Order: {_orders[i].OrderId} / Voucher: {_voucher_in_order_to_pay[i2].CardVoucher} / sent to pay ");
+                                    PluginContext.Log.Warn($"Order: {_orders[i].OrderId} / Voucher: {_voucher_in_order_to_pay[j].CardVoucher} / sent to pay ");
                                 }
                                 else
                                 {
-                                    PluginContext.Log.Warn($"Order: {_orders[i].OrderId} / Voucher: {_voucher_in_order_to_pay[i2].CardVoucher} / not sent to pay / Result: {_result.Result} / Result: {HelpersToResultCodes.GetDescriptionByResult(_result.Result)} / ResultGT: {_result.ResultGT} / Result: {HelpersToResultCodes.GetDescriptionByResult(_result.ResultGT)}");
+                                    PluginContext.Log.Warn($"Order: {_orders[i].OrderId} / Voucher: {_voucher_in_order_to_pay[j].CardVoucher} / not sent to pay / Result: {_result.Result} / Result: {HelpersToResultCodes.GetDescriptionByResult(_result.Result)} / ResultGT: {_result.ResultGT} / Result: {HelpersToResultCodes.GetDescriptionByResult(_result.ResultGT)}");
                                 }
                             }
                         }
@@ -417,30 +417,30 @@ namespace Resto.Front.Api.SellaRel
                         {
                             // Это сверка с предыдущими платежами и расчет остатка.
                             // Но мы это делать не будем
-                            for (int i2 = 0; i2 < _voucher_in_order_to_refund.Count(); i2++)
+                            for (int j = 0; j < _voucher_in_order_to_refund.Count(); j++)
                             {
                                 List<Vouchers> _voucher_by_order = PluginHelpers.DBVoucher.GetVouchersByOrderId(_orders[i].OrderId);
 
                                 StatusPPRefund _result = _protocol88.RefundByVoucher(
                                     _order.ResultSum,
                                     _order.Number,
-                                    _voucher_in_order_to_refund[i2].CardVoucher).Refund;
+                                    _voucher_in_order_to_refund[j].CardVoucher).Refund;
 
                                 if (PluginHelpers.GetResultInfo(_result,
                                     _order.Id,
-                                    _voucher_in_order_to_refund[i2].CardVoucher,
+                                    _voucher_in_order_to_refund[j].CardVoucher,
                                     null))
                                 {
 
-                                    PluginHelpers.DBVoucher.UpdateVoucherStateInOrder(_voucher_in_order_to_refund[i2].CardVoucher,
+                                    PluginHelpers.DBVoucher.UpdateVoucherStateInOrder(_voucher_in_order_to_refund[j].CardVoucher,
                                         _result.StornoSum,
                                         _result.Date,
                                         EnumVoucherState.RefundSent);
-                                    PluginContext.Log.Warn($"Order: {_orders[i].OrderId} / Voucher: {_voucher_in_order_to_refund[i2].CardVoucher} / sent to pay ");
+                                    PluginContext.Log.Warn($"Order: {_orders[i].OrderId} / Voucher: {_voucher_in_order_to_refund[j].CardVoucher} / sent to pay ");
                                 }
                                 else
                                 {
-                                    PluginContext.Log.Warn($"Order: {_orders[i].OrderId} / Voucher: {_voucher_in_order_to_refund[i2].CardVoucher} / not sent to pay / Result: {_result.Result} / Result: {HelpersToResultCodes.GetDescriptionByResult(_result.Result)} / ResultGT: {_result.ResultGT} / Result: {HelpersToResultCodes.GetDescriptionByResult(_result.ResultGT)}");
+                                    PluginContext.Log.Warn($"Order: {_orders[i].OrderId} / Voucher: {_voucher_in_order_to_refund[j].CardVoucher} / not sent to pay / Result: {_result.Result} / Result: {HelpersToResultCodes.GetDescriptionByResult(_result.Result)} / ResultGT: {_result.ResultGT} / Result: {HelpersToResultCodes.GetDescriptionByResult(_result.ResultGT)}");
                                 }
                             }
                         }
