@@ -364,9 +364,9 @@ namespace Resto.Front.Api.SellaRel
 					case 30000: //Elimination of vouchers
 						var items = new List<CalnoZaPaymentButtonMenu>();
 
-						// Only Type 2 rows are offered for deletion, which are the paper vouchers
+						// Only Voucher rows are offered for deletion, which are the paper vouchers
 						// recorded through this menu.
-						PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId).Where(v => v.Type == 2).ToList()
+						PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId).Where(v => v.Type == (int) EnumPagamentoTypology.Voucher).ToList()
 							.ForEach(vchr =>
 							{
 								items.Add(new CalnoZaPaymentButtonMenu(vchr.Id, vchr.CardVoucher + " (" + vchr.Emitent + ")"));
@@ -506,7 +506,7 @@ namespace Resto.Front.Api.SellaRel
 			PluginHelpers.DBVoucher.AddGroupIdToNullByOrderId(orderId);
 
 			PluginContext.Log.Info(
-				$"Added {addedVouchers.Count()}: {string.Join(", ", addedVouchers.Select(v => (v.Type == 1 ? v.CardVoucher + " " : string.Empty)  + " " + v.CardVoucher))}");
+				$"Added {addedVouchers.Count()}: {string.Join(", ", addedVouchers.Select(v => (v.Type == (int) EnumPagamentoTypology.Card ? v.CardVoucher + " " : string.Empty)  + " " + v.CardVoucher))}");
 		}
 		/// <summary>
 		/// Emergency cancellation of a payment. Not supported, the call is only logged.
@@ -553,7 +553,7 @@ namespace Resto.Front.Api.SellaRel
 			viewManager.ChangeProgressBarMessage(status);
 		}
 		/// <summary>
-		/// Refunds and removes every paper and hand-entered voucher, Type 2 or 3, of the order.
+		/// Refunds and removes every paper and hand-entered voucher (Voucher or VoucherHand) of the order.
 		/// Hand-entered vouchers and "DBG" codes skip the terminal. A refund that fails still
 		/// removes the row, with state RefundUnsent, per the original comment.
 		/// </summary>
@@ -565,7 +565,7 @@ namespace Resto.Front.Api.SellaRel
 			protocol88.Status += Client_Status;
 
 			IEnumerable<Vouchers> vchs = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id)
-				?.Where(c => c.Type == 2 || c.Type == 3);
+				?.Where(c => c.Type == (int) EnumPagamentoTypology.Voucher || c.Type == (int) EnumPagamentoTypology.VoucherHand);
 
 			if (!vchs.Any()) return;
 
@@ -581,7 +581,7 @@ namespace Resto.Front.Api.SellaRel
 				EnumAuthType type = EnumAuthType.Online;
 				DateTime date = DateTime.Now;
 
-				if (!(item.CardVoucher.ToUpper().StartsWith("DBG") || item.Type == 3))
+				if (!(item.CardVoucher.ToUpper().StartsWith("DBG") || item.Type == (int) EnumPagamentoTypology.VoucherHand))
 				{
 					StatusPPRefund refund = protocol88.RefundByVoucher(order.ResultSum, order.Number, item.CardVoucher).Refund;
 
@@ -903,10 +903,10 @@ namespace Resto.Front.Api.SellaRel
 		public void ReturnPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale,
 			IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
 		{
-			// Electronic vouchers, Type 1, are reported as not returnable, but the return
+			// Electronic vouchers (Card) are reported as not returnable, but the return
 			// continues. The slip still lists all vouchers, and then paper vouchers are refunded.
 			var vouchers = PluginHelpers.DBVoucher.GetVouchersByOrderId((Guid)orderId);
-			if (vouchers.Any(l => l.Type == 1))
+			if (vouchers.Any(l => l.Type == (int) EnumPagamentoTypology.Card))
 			{
 				PluginContext.Log.Error(
 						$"ReturnPayment: in  Order : {orderId} founded Electronic payment their can't be returned!");

@@ -6,9 +6,9 @@ namespace Resto.Front.Api.SellaRel
         /// Pay states start at 1000 and refund states at 2000; the low digit marks sent (0) or
         /// unsent (1).
         /// </summary>
-        PaySent = 0x3E8,
-        PayUnsent = 0x3E9,
-        RefundSent = 0x7D0,
-        RefundUnsent = 0x7D1
+        PaySent = 1000,
+        PayUnsent = 1001,
+        RefundSent = 2000,
+        RefundUnsent = 2001
     }
 }

@@ -29,7 +29,7 @@ namespace Resto.Front.Api.SellaRel
 			if (rfu.Length < 1 && rfu.Length > 8)
 				throw new Exception("Incorrect RFU length");
 
-			byte command_type = isStorno ? (byte) 10 : (byte) 8;
+			byte command_type = isStorno ? (byte) EnumCommand.Refund : (byte) EnumCommand.Payment;
 
 			// The amount is sent in cents, truncated toward zero and zero-padded to 12 digits;
 			// 12.345 becomes "000000001234".
@@ -79,7 +79,7 @@ namespace Resto.Front.Api.SellaRel
 
 			byte[] rfu_b = System.Text.Encoding.ASCII.GetBytes(new string('0', 8 - rfu.Length) + rfu);
 
-			List<byte> buffer_common = new List<byte> { (byte) 9 };
+			List<byte> buffer_common = new List<byte> { (byte) EnumCommand.Balance };
 
 			buffer_common.AddRange(rfu_b);
 			buffer_common.Add((byte) enumPrintDataToPos);
@@ -101,7 +101,7 @@ namespace Resto.Front.Api.SellaRel
 
 			byte[] dateTime_b = System.Text.Encoding.ASCII.GetBytes(dateTime.ToString("yyMMdd"));
 
-			List<byte> buffer_common = new List<byte> { (byte) 11 };
+			List<byte> buffer_common = new List<byte> { (byte) EnumCommand.DayTotal };
 
 			buffer_common.AddRange(dateTime_b);
 			buffer_common.AddRange(rfu_b);
@@ -115,13 +115,13 @@ namespace Resto.Front.Api.SellaRel
 		/// 0x00 otherwise.
 		/// </summary>
 		public static byte[] StatusPP(bool inProgress, string rfu = "00000000") {
-			byte paymentStatus = inProgress ? (byte) 0x01 : (byte) 0x00;
+			byte paymentStatus = inProgress ? (byte) EnumMasterPaymentStatus.InProgress : (byte) EnumMasterPaymentStatus.NoPayment;
 			if (rfu.Length < 1 && rfu.Length > 8)
 				throw new Exception("Incorrect RFU length");
 
 			byte[] rfu_b = System.Text.Encoding.ASCII.GetBytes(new string('0', 8 - rfu.Length) + rfu);
 
-			List<byte> buffer_common = new List<byte> { (byte) 12 };
+			List<byte> buffer_common = new List<byte> { (byte) EnumCommand.StatusPP };
 
 			buffer_common.AddRange(rfu_b);
 			buffer_common.Add(paymentStatus);

@@ -100,8 +100,8 @@ namespace Resto.Front.Api.SellaRel
             var protocol88 = new Protocol88(viewManager);
             protocol88.Status += Client_Status;
 
-            // Only vouchers of type 2 are refunded here.
-            var vouchers = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id)?.Where(c => c.Type == 2);
+            // Only paper vouchers (Voucher) are refunded here.
+            var vouchers = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id)?.Where(c => c.Type == (int) EnumPagamentoTypology.Voucher);
 
             if (!vouchers.Any()) return;
 
@@ -114,9 +114,9 @@ namespace Resto.Front.Api.SellaRel
                 EnumAuthType authType = EnumAuthType.Online;
                 DateTime dateOperation = DateTime.Now;
 
-                // Vouchers in this loop are always type 2, so this condition is always true and
+                // Vouchers in this loop are always Voucher, never VoucherHand, so this condition is always true and
                 // every voucher goes to the terminal.
-                if (!(voucher.CardVoucher.ToUpper().StartsWith("DBG") && voucher.Type == 3))
+                if (!(voucher.CardVoucher.ToUpper().StartsWith("DBG") && voucher.Type == (int) EnumPagamentoTypology.VoucherHand))
                 {
                     // Every refund request sends the whole order total, not a per-voucher amount.
                     var statusFromTerminal = protocol88.RefundByVoucher(order.ResultSum, order.Number, voucher.CardVoucher).Refund;
