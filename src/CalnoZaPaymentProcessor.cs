@@ -90,7 +90,7 @@ namespace Resto.Front.Api.SellaRel
 			#region CHECK IF PLUGIN CAN ADD VOUCHER
 			// Vouchers are only taken for an order with a positive sum that is still in NEW
 			// status.
-			if (PluginContext.Operations.GetOrderById(orderId).ResultSum <= new decimal())
+			if (PluginContext.Operations.GetOrderById(orderId).ResultSum <= 0m)
 			{
 				throw new PaymentActionFailedException(Language.EM_SystemDoesnTWorkWithZeroSum);
 			}
@@ -139,9 +139,7 @@ namespace Resto.Front.Api.SellaRel
 						 && p.Type.Id != SellaRel.PaymentType.Id)
 						.Sum(s => s.Sum);
 
-				decimal? restSum = order.ResultSum - sumOfPays;
-
-				sumInfo = restSum.HasValue ? restSum.GetValueOrDefault() : 0;
+				sumInfo = (order.ResultSum - sumOfPays) ?? 0;
 			}
 			#endregion
 
@@ -168,7 +166,7 @@ namespace Resto.Front.Api.SellaRel
 					case 10000: //Electronic by card
 
 						int maximumVouchersOfOrder = 1;
-						decimal sumOfOneVoucher = new decimal();
+						decimal sumOfOneVoucher = 0m;
 						StatusPPBalance status88 = protocol88.GetBalance()?.Balance;
 
 						if (status88 != null)
@@ -201,18 +199,19 @@ namespace Resto.Front.Api.SellaRel
 							if (!PluginHelpers.GetResultInfo(statusPPPayment, orderId, (statusPPPayment?.StatusPPPaymentDetail as StatusPPPaymentElectronic)?.NumeroBuoniUtilizzatiList, viewManager))
 								break;
 
-							foreach (var item in ((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).NumeroBuoniUtilizzatiList)
+							var cardDetail = (StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail;
+							foreach (var item in cardDetail.NumeroBuoniUtilizzatiList)
 							{
 								//Добавляем ваучер
 								PluginHelpers.DBVoucher.AddVoucherInOrder(order.Id, order.Number,
 												 item.NumeroBuoni,
-												 ((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).EmitentToPrint,
-												 ((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).EmitentId,
+												 cardDetail.EmitentToPrint,
+												 cardDetail.EmitentId,
 												 item.VoucherSum,
-												 ((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).Date,
+												 cardDetail.Date,
 												 EnumVoucherState.PaySent,
 												 EnumPagamentoTypology.Card,
-												 ((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).CardNumber,
+												 cardDetail.CardNumber,
 												 cashier.Name
 												 );
 
@@ -221,10 +220,10 @@ namespace Resto.Front.Api.SellaRel
 							PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId);
 
 							PluginContext.Operations.AddNotificationMessage(
-								$"Added {((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).NumeroBuoniUtilizzatiList.Count()} voucher(s) by card {((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).CardNumber.HideCardNumber()}",
+								$"Added {cardDetail.NumeroBuoniUtilizzatiList.Count()} voucher(s) by card {cardDetail.CardNumber.HideCardNumber()}",
 								"CalnoZaPayment", TimeSpan.FromSeconds(4));
 
-							PluginContext.Log.Info($"CollectData (by Card): OrderId {orderId} / Reciept {order.Number} / {((StatusPPPaymentElectronic)statusPPPayment.StatusPPPaymentDetail).CardNumber.HideCardNumber()} had {status88.NumberOfVouchersAvailiable:F} voucher(s) to {status88.DisposableSum} EUR (each voucher equal {sumOfOneVoucher:F} EUR).");
+							PluginContext.Log.Info($"CollectData (by Card): OrderId {orderId} / Reciept {order.Number} / {cardDetail.CardNumber.HideCardNumber()} had {status88.NumberOfVouchersAvailiable:F} voucher(s) to {status88.DisposableSum} EUR (each voucher equal {sumOfOneVoucher:F} EUR).");
 
 						}
 						else
@@ -341,22 +340,23 @@ namespace Resto.Front.Api.SellaRel
 									}
 								}
 							}
+							var voucherDetail = (StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail;
 							// The voucher counter passed here is always 1, so each paper voucher
 							// is its own row.
 							PluginHelpers.DBVoucher.AddVoucherInOrder(order.Id, order.Number,
 								   count,
-								   ((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).EmitentToPrint,
-								   ((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).EmitentId,
-								   ((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).ResultSum,
-								   ((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).Date,
+								   voucherDetail.EmitentToPrint,
+								   voucherDetail.EmitentId,
+								   voucherDetail.ResultSum,
+								   voucherDetail.Date,
 								   state,
 								   tipology,
 								   barCode,
 								   cashier.Name);
 
-							PluginContext.Operations.AddNotificationMessage(string.Format(Language.CalnoZaPaymentProcessor_CollectData_PaperVoucher01HasBeenAddedWithState2, barCode, ((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).EmitentId, state),
+							PluginContext.Operations.AddNotificationMessage(string.Format(Language.CalnoZaPaymentProcessor_CollectData_PaperVoucher01HasBeenAddedWithState2, barCode, voucherDetail.EmitentId, state),
 								"CalnoZaPayment", TimeSpan.FromSeconds(4));
-							PluginContext.Log.Info($"CollectData (Added by Paper): OrderId {orderId} / Reciept {order.Number} / {barCode.HideCardNumber()}  voucher to {((StatusPPPaymentVoucher)statusPPPayment.StatusPPPaymentDetail).ResultSum} EUR .");
+							PluginContext.Log.Info($"CollectData (Added by Paper): OrderId {orderId} / Reciept {order.Number} / {barCode.HideCardNumber()}  voucher to {voucherDetail.ResultSum} EUR .");
 
 						}
 						PluginContext.Log.Debug("Let's finish");
@@ -630,9 +630,8 @@ namespace Resto.Front.Api.SellaRel
 				operationService.ChangePaymentItemSum(0, 0, 0, paymentItem, operationService.GetOrderById(order.Id), Extensions.GetCredentials(operationService));
 
 				var specialProduct = operationService.GetOrderById(order.Id).Items
-							.FirstOrDefault((p) =>
-								p is IOrderProductItem &&
-								(p as IOrderProductItem).Product.Id == GetAdditionalDishToMealVoucher().Id) as IOrderProductItem;
+							.OfType<IOrderProductItem>()
+							.FirstOrDefault(p => p.Product.Id == GetAdditionalDishToMealVoucher().Id);
 
 				// если в этот заказ было добавлено ваучерное блюдо, то его необходимо удалить
 				if (specialProduct != null)
@@ -717,23 +716,20 @@ namespace Resto.Front.Api.SellaRel
 			foreach (var item in operationService.GetOrderById(orderId).Items)
 			{
 
-				if (item is IOrderProductItem && !item.Deleted && ((item as IOrderProductItem).Product.Id == GetAdditionalDishToMealVoucher().Id))
+				if (item is IOrderProductItem dish && !item.Deleted && dish.Product.Id == GetAdditionalDishToMealVoucher().Id)
 				{
 					var session = operationService.CreateEditSession();
-					PluginContext.Log.Debug($"RecalculateAddons :: Find { (item as IOrderProductItem).Product.Name }");
-					var status = item.Status;
+					PluginContext.Log.Debug($"RecalculateAddons :: Find {dish.Product.Name}");
 
-					if (status.Equals(OrderItemStatus.NOT_PRINTED))
+					if (item.Status.Equals(OrderItemStatus.NOT_PRINTED))
 					{
 						session.DeleteOrderItem(operationService.GetOrderById(orderId), item);
-						PluginContext.Log.Debug($"RecalculateAddons ::  OrderId : {orderId} delete {(item as IOrderProductItem).Product.Id} {(item as IOrderProductItem).Product.Name}");
+						PluginContext.Log.Debug($"RecalculateAddons ::  OrderId : {orderId} delete {dish.Product.Id} {dish.Product.Name}");
 					}
 					else
 					{
 						var removalType = operationService.GetActiveRemovalTypes().FirstOrDefault(s => s.WriteoffType == WriteoffType.WITHOUT_WRITEOFF);
-						var writeoffType = removalType?.WriteoffType;
-
-						if (writeoffType.Equals(WriteoffType.WITHOUT_WRITEOFF))
+						if (removalType?.WriteoffType == WriteoffType.WITHOUT_WRITEOFF)
 						{
 							session.DeletePrintedOrderItems(
 								string.Empty,
@@ -743,7 +739,7 @@ namespace Resto.Front.Api.SellaRel
 						else
 							throw new NotSupportedException($"RecalculateAddons :: Write-off type '{removalType?.WriteoffType}' is not supported.");
 
-						PluginContext.Log.Debug($"RecalculateAddons ::  OrderId : {orderId} delete (D) {(item as IOrderProductItem).Product.Id} {(item as IOrderProductItem).Product.Name}");
+						PluginContext.Log.Debug($"RecalculateAddons ::  OrderId : {orderId} delete (D) {dish.Product.Id} {dish.Product.Name}");
 
 					}
 

@@ -134,7 +134,7 @@ namespace Resto.Front.Api.SellaRel
 			byte[] inMessageData = new byte[this.tcpClient.ReceiveBufferSize];
 			try {
 				while (true) {
-					byte[] tosend = Protocol88Packets.ParseMessage(command).ToArray();
+					byte[] tosend = Protocol88Packets.ParseMessage(command);
 					this.Log("out", tosend);
 					this.nwStream.Write(tosend, 0, tosend.Length);
 					this.nwStream.Flush();

@@ -41,7 +41,7 @@ namespace Resto.Front.Api.SellaRel
 			List<byte> buffer = new List<byte> { SOH };
 			buffer.AddRange(length);
 			buffer.Add(STX);
-			buffer.AddRange(message.ToList());
+			buffer.AddRange(message);
 			buffer.Add(ETX);
 			buffer.Add(checksum);
 

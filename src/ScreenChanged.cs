@@ -119,8 +119,7 @@ namespace Resto.Front.Api.SellaRel
                 if (!(voucher.CardVoucher.ToUpper().StartsWith("DBG") && voucher.Type == (int) EnumPagamentoTypology.VoucherHand))
                 {
                     // Every refund request sends the whole order total, not a per-voucher amount.
-                    var statusFromTerminal = protocol88.RefundByVoucher(order.ResultSum, order.Number, voucher.CardVoucher).Refund;
-                    var result = statusFromTerminal;
+                    var result = protocol88.RefundByVoucher(order.ResultSum, order.Number, voucher.CardVoucher).Refund;
 
                     if (!PluginHelpers.GetResultInfo(result, order.Id, voucher.CardVoucher, null, true))
                     {

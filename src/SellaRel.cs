@@ -322,9 +322,9 @@ namespace Resto.Front.Api.SellaRel
                         _before_at = _before_at.AddDays(PluginHelpers.Config.DateBeforeAt);
                         _before_at = _before_at.AddHours(23);
                         _before_at = _before_at.AddMinutes(59);
-                        DateTime _before_at_f = _before_at.AddSeconds(59);
+                        _before_at = _before_at.AddSeconds(59);
 
-                        string _qrcode_string = PluginHelpers.DBVoucher.UpdateOrder(order.Id, _change.Value, _before_at_f);
+                        string _qrcode_string = PluginHelpers.DBVoucher.UpdateOrder(order.Id, _change.Value, _before_at);
 
                         // Чтение клиентского чека с ограничением по возможному введениею
                         try
@@ -332,7 +332,7 @@ namespace Resto.Front.Api.SellaRel
                             if (PluginHelpers.Config.ClientCheque.Any())
                                 foreach (string _item in PluginHelpers.Config.ClientCheque)
                                 {
-                                    string _line = _item.Replace("{{LeftSum}}", _change.Value.ToString("F")).Replace("{{DateBefore}}", _before_at_f.ToString("dd-MM-yyyy"));
+                                    string _line = _item.Replace("{{LeftSum}}", _change.Value.ToString("F")).Replace("{{DateBefore}}", _before_at.ToString("dd-MM-yyyy"));
                                     if (_line.Contains("{{QRCode}}"))
                                     {
                                         if (Properties.Settings.Default.EnablePrintQRCode)
