@@ -167,28 +167,28 @@ namespace Resto.Front.Api.SellaRel
 
 						int maximumVouchersOfOrder = 1;
 						decimal sumOfOneVoucher = 0m;
-						StatusPPBalance status88 = protocol88.GetBalance()?.Balance;
+						StatusPPBalance balance = protocol88.GetBalance()?.Balance;
 
-						if (status88 != null)
+						if (balance != null)
 						{
 							//Check Balance
-							if (!PluginHelpers.GetResultInfo(status88, orderId, viewManager, true))
+							if (!PluginHelpers.GetResultInfo(balance, orderId, viewManager, true))
 								break;
 
 							// The per-voucher value is the balance divided by the voucher count,
 							// rounded to cents with banker's rounding. For example, 22.50 over 5
 							// vouchers gives 4.50.
-							sumOfOneVoucher = decimal.Round(status88.DisposableSum / status88.NumberOfVouchersAvailiable, 2, MidpointRounding.ToEven);
+							sumOfOneVoucher = decimal.Round(balance.DisposableSum / balance.NumberOfVouchersAvailiable, 2, MidpointRounding.ToEven);
 
 							// The suggested voucher count is the remaining amount over the
 							// unrounded per-voucher value, rounded up. For example, 10.00 left at
 							// 4.50 each gives ceiling(2.22) = 3.
-							maximumVouchersOfOrder = (int)decimal.Ceiling((sumInfo - (vouchers?.Sum(s => s.TotalSum) ?? 0m)) / (status88.DisposableSum / status88.NumberOfVouchersAvailiable));
+							maximumVouchersOfOrder = (int)decimal.Ceiling((sumInfo - (vouchers?.Sum(s => s.TotalSum) ?? 0m)) / (balance.DisposableSum / balance.NumberOfVouchersAvailiable));
 
 							//We show the user a notice of how many vouchers might be needed to pay the amount to print the check
 							//If the client payed all amount in the first step, then no more voucher will be required.
 							if (!viewManager.ShowYesNoPopup("CalnoZaPayment",
-								$"Total vouchers: {status88.NumberOfVouchersAvailiable}\nSum of each voucher: {sumOfOneVoucher}\nWe don't recommend to use more than {maximumVouchersOfOrder} voucher(s).\nThis operation is non-returnable.\nContinue?"))
+								$"Total vouchers: {balance.NumberOfVouchersAvailiable}\nSum of each voucher: {sumOfOneVoucher}\nWe don't recommend to use more than {maximumVouchersOfOrder} voucher(s).\nThis operation is non-returnable.\nContinue?"))
 								break;
 
 							// The card payment is requested for the whole remaining amount, capped
@@ -223,7 +223,7 @@ namespace Resto.Front.Api.SellaRel
 								$"Added {cardDetail.NumeroBuoniUtilizzatiList.Count()} voucher(s) by card {cardDetail.CardNumber.HideCardNumber()}",
 								"CalnoZaPayment", TimeSpan.FromSeconds(4));
 
-							PluginContext.Log.Info($"CollectData (by Card): OrderId {orderId} / Reciept {order.Number} / {cardDetail.CardNumber.HideCardNumber()} had {status88.NumberOfVouchersAvailiable:F} voucher(s) to {status88.DisposableSum} EUR (each voucher equal {sumOfOneVoucher:F} EUR).");
+							PluginContext.Log.Info($"CollectData (by Card): OrderId {orderId} / Reciept {order.Number} / {cardDetail.CardNumber.HideCardNumber()} had {balance.NumberOfVouchersAvailiable:F} voucher(s) to {balance.DisposableSum} EUR (each voucher equal {sumOfOneVoucher:F} EUR).");
 
 						}
 						else
@@ -840,11 +840,11 @@ namespace Resto.Front.Api.SellaRel
 			// Only vouchers linked to this payment item by GroupId are written to the payment's
 			// custom data, as JSON with count, issuer code and value. With none, the custom data
 			// is not set.
-			var vouccersByReceipIdAndPayCode = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id).Where(pI => pI.GroupId == paymentItem.Id);
-			if (vouccersByReceipIdAndPayCode.Count() > 0)
+			var paymentItemVouchers = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id).Where(v => v.GroupId == paymentItem.Id);
+			if (paymentItemVouchers.Count() > 0)
 			{
 				var list = new List<VoucherContext>();
-				foreach (var item in vouccersByReceipIdAndPayCode)
+				foreach (var item in paymentItemVouchers)
 				{
 					list.Add(new VoucherContext
 					{

@@ -541,24 +541,24 @@ namespace Resto.Front.Api.SellaRel
 
                 if (string.IsNullOrEmpty(_json_converted))
                     return false;
-                QRCodeClass _qs = JsonConvert.DeserializeObject<QRCodeClass>(_json_converted);
-                if (PluginHelpers.DBVoucher.GetChangeInOrder(_qs))
+                QRCodeClass _qrCode = JsonConvert.DeserializeObject<QRCodeClass>(_json_converted);
+                if (PluginHelpers.DBVoucher.GetChangeInOrder(_qrCode))
                 {
                     throw new ArgumentException(Language.ChangeFromOrderCanTBeAddedThisDiscountAddedInOtherOrder);
                 }
-                if (_qs.BeforeAt <= DateTime.Now)
+                if (_qrCode.BeforeAt <= DateTime.Now)
                     throw new ArgumentException(Language.ChangeFromOrderCanTBeAddedDateExpiried);
-                if (_qs.Change <= 0)
+                if (_qrCode.Change <= 0)
                     throw new ArgumentException(Language.ChangeFromOrderCanTBeAddedChangeCanTBeLess0);
 
                 IEditSession _editSession = obj.operationService.CreateEditSession();
 
-                _editSession.AddFlexibleSumDiscount(_qs.Change, DiscountType, PluginContext.Operations.TryGetOrderById(obj.order.Id));
+                _editSession.AddFlexibleSumDiscount(_qrCode.Change, DiscountType, PluginContext.Operations.TryGetOrderById(obj.order.Id));
 
                 obj.operationService.SubmitChanges(_editSession);
 
-                PluginHelpers.DBVoucher.AddChangeToOrder(obj.order.Id, _qs);
-                PluginContext.Log.Info(string.Format(Language.ChangeFromOrder0SuccessfulAddedTo1, _qs.OrderId, obj.order.Id));
+                PluginHelpers.DBVoucher.AddChangeToOrder(obj.order.Id, _qrCode);
+                PluginContext.Log.Info(string.Format(Language.ChangeFromOrder0SuccessfulAddedTo1, _qrCode.OrderId, obj.order.Id));
                 return true;
             }
             catch (JsonException)
