@@ -91,7 +91,7 @@ namespace Resto.Front.Api.SellaRel
 			byte[] inMessageData = new byte[this.tcpClient.ReceiveBufferSize];
 			try {
 				while (true) {
-					byte[] tosend = Protocol88Packets.ParseMessage(Protocol88Messages.StatusPP(inProgress));
+					byte[] tosend = Protocol88Packets.FrameMessage(Protocol88Messages.StatusPP(inProgress));
 					this.Log("out", tosend);
 					this.nwStream.Write(tosend, 0, tosend.Length);
 					this.nwStream.Flush();
@@ -134,7 +134,7 @@ namespace Resto.Front.Api.SellaRel
 			byte[] inMessageData = new byte[this.tcpClient.ReceiveBufferSize];
 			try {
 				while (true) {
-					byte[] tosend = Protocol88Packets.ParseMessage(command);
+					byte[] tosend = Protocol88Packets.FrameMessage(command);
 					this.Log("out", tosend);
 					this.nwStream.Write(tosend, 0, tosend.Length);
 					this.nwStream.Flush();

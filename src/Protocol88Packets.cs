@@ -34,7 +34,7 @@ namespace Resto.Front.Api.SellaRel
 		/// body, ETX and the LRC; for a 10-byte body the length field is "0012" and the frame is 17
 		/// bytes.
 		/// </summary>
-		public static byte[] ParseMessage(byte[] message) {
+		public static byte[] FrameMessage(byte[] message) {
 			List<byte> length = Encoding.ASCII.GetBytes((message.Length + 2).ToString("0000")).ToList();
 			byte checksum = CalCheckSum(message);
 

@@ -18,26 +18,26 @@ namespace Resto.Front.Api.SellaRel.Tests
             + new string(' ', 120) + "0074" + "4" + "Logo".PadRight(48) + "1" + "Thank you".PadRight(24);
 
         private static StatusPPAnswer Parse(byte command, string record) =>
-            Protocol88Messages.StatusPPParse(Protocol88Packets.ParseMessage(new[] { command }.Concat(Encoding.ASCII.GetBytes(record)).ToArray()));
+            Protocol88Messages.StatusPPParse(Protocol88Packets.FrameMessage(new[] { command }.Concat(Encoding.ASCII.GetBytes(record)).ToArray()));
 
         [Fact]
         public void Framing_TheLengthIsTheBodyPlusTwo_AndTheLrcIsTheXorOfTheBody()
         {
             Assert.Equal(new byte[] { 0x01, (byte)'0', (byte)'0', (byte)'0', (byte)'5', 0x02, 0x0C, 0x30, 0x31, 0x04, 0x0C ^ 0x30 ^ 0x31 },
-                Protocol88Packets.ParseMessage(new byte[] { 0x0C, 0x30, 0x31 }));
+                Protocol88Packets.FrameMessage(new byte[] { 0x0C, 0x30, 0x31 }));
         }
 
         [Fact]
         public void StatusPPParse_ReadsAStatusReply_AndRefusesBrokenFrames()
         {
-            StatusPPAnswer status = Protocol88Messages.StatusPPParse(Protocol88Packets.ParseMessage(new byte[] { 12, 2 }));
+            StatusPPAnswer status = Protocol88Messages.StatusPPParse(Protocol88Packets.FrameMessage(new byte[] { 12, 2 }));
             Assert.Equal((EnumCommand.StatusPP, EnumPPStateResponse.ReadyToPayment), (status.PinpadCommand, status.EnumPPStates));
 
-            byte[] frame = Protocol88Packets.ParseMessage(new byte[] { 12, 2 });
+            byte[] frame = Protocol88Packets.FrameMessage(new byte[] { 12, 2 });
             Assert.Null(Protocol88Messages.StatusPPParse(null));
             Assert.Null(Protocol88Messages.StatusPPParse(frame.Take(5).ToArray()));
             Assert.Null(Protocol88Messages.StatusPPParse(frame.Take(7).ToArray()));
-            Assert.Null(Protocol88Messages.StatusPPParse(Protocol88Packets.ParseMessage(new byte[] { 12 })));
+            Assert.Null(Protocol88Messages.StatusPPParse(Protocol88Packets.FrameMessage(new byte[] { 12 })));
             frame[3] = (byte)'x';
             Assert.Null(Protocol88Messages.StatusPPParse(frame));
         }
