@@ -5,13 +5,11 @@ namespace Resto.Front.Api.SellaRel
 {
 	public static class Protocol88Messages {
 		/// <summary>
-		/// A refund is a voucher payment sent with the storno flag, which makes the command byte 10
-		/// instead of 8.
+		/// A refund is a voucher payment sent with the storno flag, which makes the command byte Refund
+		/// (10) instead of Payment (8).
 		/// </summary>
 		public static byte[] Refund(decimal sum, string barCode, string cashNumber, int RecieptNumber, string operatorCode, string rfu = "00000000") {
-			bool isStorno = true;
-
-			return Protocol88Messages.Payment(sum, barCode, cashNumber, RecieptNumber, operatorCode, EnumPagamentoTypology.Voucher, rfu, isStorno);
+			return Protocol88Messages.Payment(sum, barCode, cashNumber, RecieptNumber, operatorCode, EnumPagamentoTypology.Voucher, rfu, isStorno: true);
 		}
 
 		/// <summary>
